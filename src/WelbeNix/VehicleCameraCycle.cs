@@ -953,6 +953,8 @@ namespace WelbeNix
         {
             if (cameraController == null) return;
 
+            // The shader key is read first, so it can move the filter off "None".
+            CheckShaderChange();
             if (!VehicleCameraConfig.GlobalApplyCinematicFilter || currentShaderId == "None")
             {
                 RemoveCinematicFilter();
@@ -961,8 +963,6 @@ namespace WelbeNix
 
             CinematicFilterEffect filterEffect = cameraController.GetComponent<CinematicFilterEffect>()
                 ?? cameraController.gameObject.AddComponent<CinematicFilterEffect>();
-
-            CheckShaderChange();
 
             if (currentShaderId == "None") return;
 
@@ -1782,7 +1782,6 @@ namespace WelbeNix
                 
                 entVeh = null;
                 vehConfig = null;
-                cameraModes.Clear();
                 monitorOnlyScopeMode = null;
                 lastSeatIndex = -1;
                 hasCameraBeforeWeaponSeat = false;
@@ -2152,11 +2151,11 @@ namespace WelbeNix
                 Quaternion combinedRotation = baseRotation * localRotation;
                 Quaternion rotation = Quaternion.LookRotation(combinedRotation * Vector3.forward, Vector3.up);
                 Vector3 position = scopeMode.sourceTransform.position + rotation * Vector3.forward * scopeMode.zoomDistance;
-                float fov = Mathf.Clamp(scopeMode.fov > 0f ? scopeMode.fov : weaponScopeFov, weaponScopeMinFov, weaponScopeMaxFov);
+                float monitorFov = Mathf.Clamp(scopeMode.fov > 0f ? scopeMode.fov : weaponScopeFov, weaponScopeMinFov, weaponScopeMaxFov);
                 
                 position = ClampCameraPositionAboveTerrain(position);
                 scopeMonitorCamera.transform.SetPositionAndRotation(position, rotation);
-                scopeMonitorCamera.fieldOfView = fov;
+                scopeMonitorCamera.fieldOfView = monitorFov;
             }
             else
             {
@@ -3070,18 +3069,7 @@ namespace WelbeNix
             {
                 case VehicleCameraModeType.Seat:
                 {
-                    if (ShouldCaptureLookForScopeMonitor())
-                    {
-                        if (hasCombinedInput)
-                        {
-                            GetScopeMonitorInputDelta(combinedDx, combinedDy, out float dx, out float dy);
-                            // Wraps yaw into [-180, 180) so it never grows without bound. For
-                            // example, 190 becomes Repeat(370, 360) - 180 = -170.
-                            scopeMonitorYaw = Mathf.Repeat(scopeMonitorYaw - dx + 180f, 360f) - 180f;
-                            scopeMonitorPitch = Mathf.Clamp(scopeMonitorPitch + dy, -60f, 60f);
-                        }
-                    }
-                    else if (hasCombinedInput)
+                    if (hasCombinedInput)
                     {
                         // Seat look is limited to ±140 degrees of yaw and -50..35 degrees of
                         // pitch.
@@ -3238,6 +3226,16 @@ namespace WelbeNix
                 }
                 case VehicleCameraModeType.DefaultThirdPerson:
                 {
+                    // The monitor can only have control in this mode, so look input turns its view
+                    // here.
+                    if (hasCombinedInput && ShouldCaptureLookForScopeMonitor())
+                    {
+                        GetScopeMonitorInputDelta(combinedDx, combinedDy, out float dx, out float dy);
+                        // Wraps yaw into [-180, 180) so it never grows without bound. For
+                        // example, 190 becomes Repeat(370, 360) - 180 = -170.
+                        scopeMonitorYaw = Mathf.Repeat(scopeMonitorYaw - dx + 180f, 360f) - 180f;
+                        scopeMonitorPitch = Mathf.Clamp(scopeMonitorPitch + dy, -60f, 60f);
+                    }
                     mode.computedRotation = cameraController.transform.rotation;
                     break;
                 }
