@@ -25,6 +25,7 @@ public class GameHost
         EngineHost.Reset();
         Cursor.lockState = CursorLockMode.Locked;
         GameManager.Instance = new GameManager();
+        Platform.PlatformManager.NativePlatform.Input.PrimaryPlayer = new PlayerActionsLocal();
         new GameObject("ConnectionManager").AddComponent<ConnectionManager>().IsServer = true;
         new GameObject("SdtdConsole").AddComponent<SdtdConsole>();
         // The game loads its mods before any world exists.
@@ -66,7 +67,8 @@ public class GameHost
         Child("camera360", model, new Vector3(0f, 3f, -5f));
         Child("camera360seat1", model, new Vector3(0f, 2.2f, 0f));
         Child("camera", model, new Vector3(0f, 2f, -8f));
-        Child("camerascope", model, new Vector3(0f, 2.5f, 1f));
+        // The mod rolls a scope node by 180 degrees to look through it, so models carry it upside down.
+        Child("camerascope", model, new Vector3(0f, 2.5f, 1f)).localRotation = Quaternion.Euler(0f, 0f, 180f);
         GameObject screen = GameObject.CreatePrimitive(PrimitiveType.Quad);
         screen.name = "camerascreen";
         screen.transform.SetParent(model, false);
