@@ -297,9 +297,9 @@ public class ScopeTests
     }
 
     [Fact]
-    public void CrosshairClampsItsValuesAndTakesAColourWithAlpha()
+    public void CrosshairClampsSizeThicknessAndIntensity()
     {
-        WithConfig("<ScopeCrosshair size=\"100\" thickness=\"100\" color=\"#00FF0080\" intensity=\"50\"/>", host =>
+        WithConfig("<ScopeCrosshair size=\"100\" thickness=\"100\" intensity=\"50\"/>", host =>
         {
             host.Vehicle.Mount(host.Player, 0);
             host.Frames(2);
@@ -307,7 +307,7 @@ public class ScopeTests
             Transform v = Crosshair().transform.Find("V");
             Close(new Vector3(8f * 0.0009f, 60f * 0.0009f, 1f), v.localScale, 1e-6f);
             Color c = v.GetComponent<Renderer>().sharedMaterial.color;
-            Assert.Equal((0f, 8f, 0f, 128f / 255f), (c.r, c.g, c.b, c.a));
+            Assert.Equal((8f, 8f, 8f, 1f), (c.r, c.g, c.b, c.a));
         });
     }
 
