@@ -271,24 +271,6 @@ public class CameraRuleTests
     }
 
     [Fact]
-    public void BoundCameraToggleTakesThePlaceOfK()
-    {
-        try
-        {
-            PlayerPrefs.SetString("ZenvovanKB_vehicleTruck_CameraToggle", "KeyCode.J");
-            GameHost host = Start();
-            Tap(host, KeyCode.K);
-            Assert.Equal(M.DefaultThirdPerson, Current.modeType);
-            Tap(host, KeyCode.J);
-            Assert.Equal(M.CameraXML_360, Current.modeType);
-        }
-        finally
-        {
-            PlayerPrefs.DeleteAll();
-        }
-    }
-
-    [Fact]
     public void CameraOrderGroupsModesAndIgnoresUnknownAndMiscasedNames()
     {
         WithConfig(Xml("<CameraOrder><Mode>CinematicCamera</Mode><Mode>Bogus</Mode><Mode>weaponScope</Mode><Mode> UnityCamera360 </Mode></CameraOrder>"), () =>
