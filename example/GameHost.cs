@@ -118,16 +118,13 @@ public class GameHost
     }
 
     /// <summary>Updates each on-screen icon; gives its XUi position, or null when hidden.</summary>
-    public List<Vector3?> UpdateIcons()
+    public List<Vector3?> UpdateIcons() => Icons.screenIconList.ToArray().Select(UpdateIcon).ToList();
+
+    public Vector3? UpdateIcon(XUiC_OnScreenIcons.OnScreenIcon icon)
     {
-        var positions = new List<Vector3?>();
-        foreach (var icon in Icons.screenIconList.ToArray())
-        {
-            int depth = 0;
-            icon.Update(Vector3.zero, Player.GetPosition(), Camera.transform.forward, Xui, ref depth);
-            positions.Add(icon.Transform.localPosition == NavObject.InvalidPos ? (Vector3?)null : icon.Transform.localPosition);
-        }
-        return positions;
+        int depth = 0;
+        icon.Update(Vector3.zero, Player.GetPosition(), Camera.transform.forward, Xui, ref depth);
+        return icon.Transform.localPosition == NavObject.InvalidPos ? (Vector3?)null : icon.Transform.localPosition;
     }
 
     private T NewEntity<T>(string name, int id, string className) where T : Entity

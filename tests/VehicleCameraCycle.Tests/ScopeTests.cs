@@ -5,53 +5,20 @@ using HarmonyLib;
 using UnityEngine;
 using WelbeNix;
 using Xunit;
+using static CameraTests;
 
 public class ScopeTests
 {
-    private static readonly string ConfigPath =
-        Path.Combine(Path.GetDirectoryName(typeof(VehicleCameraCycle).Assembly.Location), "Config", "CameraConfigs.xml");
-
     // Writes a CameraConfigs.xml with the given elements, starts the game on it and puts the
     // shipped file back afterwards.
-    private static void WithConfig(string elements, Action<GameHost> body)
-    {
-        string original = File.ReadAllText(ConfigPath);
-        try
-        {
-            File.WriteAllText(ConfigPath, "<CameraConfigs>" + elements + "</CameraConfigs>");
-            body(GameHost.Start());
-        }
-        finally
-        {
-            File.WriteAllText(ConfigPath, original);
-        }
-    }
-
-    private static VehicleCameraModeType CurrentMode()
-    {
-        VehicleCameraCycle m = VehicleCameraCycle.Instance;
-        return m.cameraModes[m.currentModeIndex].modeType;
-    }
-
-    // Presses the camera key until the given mode is active.
-    private static void SwitchTo(GameHost host, VehicleCameraModeType type)
-    {
-        for (int i = 0; i < 20 && CurrentMode() != type; i++)
-        {
-            Input.TapKey(KeyCode.K);
-            host.Frames(1);
-        }
-        Assert.Equal(type, CurrentMode());
-    }
+    private static void WithConfig(string elements, Action<GameHost> body) =>
+        CameraTests.WithConfig("<CameraConfigs>" + elements + "</CameraConfigs>", () => body(GameHost.Start()));
 
     private static Camera MonitorCamera() =>
         UnityEngine.Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.name == "ZenvovanScopeMonitorCamera");
 
     private static GameObject Crosshair() =>
         UnityEngine.Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.name == "ZenvovanScopeCrosshair")?.gameObject;
-
-    private static void Close(Vector3 expected, Vector3 actual, float tolerance = 1e-3f) =>
-        Assert.True((expected - actual).magnitude < tolerance, $"expected {expected}, got {actual}");
 
     // Degrees between the camera's view and straight ahead along the vehicle.
     private static float TurnedBy(Camera camera) =>
@@ -96,7 +63,7 @@ public class ScopeTests
         {
             host.Vehicle.Mount(host.Player, 0);
             host.Frames(2);
-            SwitchTo(host, VehicleCameraModeType.CinematicCamera);
+            CycleTo(host, VehicleCameraModeType.CinematicCamera);
             Assert.Null(host.Camera.GetComponent<CinematicFilterEffect>());
 
             Input.TapKey(KeyCode.F1);
@@ -115,7 +82,7 @@ public class ScopeTests
             Input.TapKey(KeyCode.F1);
             host.Frames(1);
             Assert.NotNull(host.Camera.GetComponent<CinematicFilterEffect>());
-            SwitchTo(host, VehicleCameraModeType.Seat);
+            CycleTo(host, VehicleCameraModeType.Seat);
             Assert.Null(host.Camera.GetComponent<CinematicFilterEffect>());
         });
     }
@@ -127,16 +94,16 @@ public class ScopeTests
         {
             host.Vehicle.Mount(host.Player, 0);
             host.Frames(2);
-            SwitchTo(host, VehicleCameraModeType.WeaponScope);
+            CycleTo(host, VehicleCameraModeType.WeaponScope);
             GameObject crosshair = Crosshair();
             Assert.True(crosshair.activeSelf);
             Assert.Same(host.Camera.transform, crosshair.transform.parent);
-            Close(new Vector3(0.0009f, 0.0072f, 1f), crosshair.transform.Find("V").localScale, 1e-5f);
-            Close(new Vector3(0.0072f, 0.0009f, 1f), crosshair.transform.Find("H").localScale, 1e-5f);
+            Near(new Vector3(0.0009f, 0.0072f, 1f), crosshair.transform.Find("V").localScale, 1e-5f);
+            Near(new Vector3(0.0072f, 0.0009f, 1f), crosshair.transform.Find("H").localScale, 1e-5f);
             Color c = crosshair.transform.Find("V").GetComponent<Renderer>().sharedMaterial.color;
             Assert.Equal((0f, 3f, 0f, 128 / 255f), (c.r, c.g, c.b, c.a));
 
-            SwitchTo(host, VehicleCameraModeType.CameraXML_360);
+            CycleTo(host, VehicleCameraModeType.CameraXML_360);
             Assert.False(crosshair.activeSelf);
             Input.HoldKey(KeyCode.Mouse1);
             host.Frames(1);
@@ -145,13 +112,13 @@ public class ScopeTests
 
             host.Vehicle.Mount(host.Player, 1);
             host.Frames(1);
-            SwitchTo(host, VehicleCameraModeType.DefaultThirdPerson);
+            CycleTo(host, VehicleCameraModeType.DefaultThirdPerson);
             host.Frames(1);
             Assert.True(crosshair.activeSelf);
             Assert.Same(host.Screen.transform, crosshair.transform.parent);
             // On the 1x1 screen: half length 0.3 * 8/14, half thickness 0.3 * that * 1/2.
             float half = 0.3f * 8f / 14f;
-            Close(new Vector3(half * 0.15f, half, 1f), crosshair.transform.Find("V").localScale, 1e-4f);
+            Near(new Vector3(half * 0.15f, half, 1f), crosshair.transform.Find("V").localScale, 1e-4f);
         });
     }
 
@@ -163,7 +130,7 @@ public class ScopeTests
             host.Screen.sharedMaterial.SetColor("_EmissionColor", Color.clear);
             host.Vehicle.Mount(host.Player, 1);
             host.Frames(2);
-            SwitchTo(host, VehicleCameraModeType.DefaultThirdPerson);
+            CycleTo(host, VehicleCameraModeType.DefaultThirdPerson);
             host.Frames(1);
 
             Camera monitor = MonitorCamera();
@@ -173,18 +140,18 @@ public class ScopeTests
             Assert.Equal((-1f, -1f), (screen.GetTextureScale("_MainTex").x, screen.GetTextureScale("_MainTex").y));
             Assert.Equal((1f, 1f), (screen.GetTextureOffset("_MainTex").x, screen.GetTextureOffset("_MainTex").y));
             Assert.Equal(3f, screen.GetColor("_EmissionColor").r);
-            Close(new Vector3(0f, 2.5f, 1f), monitor.transform.position);
+            Near(new Vector3(0f, 2.5f, 1f), monitor.transform.position, 1e-3f);
 
             // Unconfigured sensitivity 0.15: 20 to the right turns the view 3 degrees.
             Input.SetAxis("Mouse X", 20f);
             Input.SetAxis("Mouse ScrollWheel", 0.1f);
             host.Frames(1);
-            Close(YawForward(3f), monitor.transform.forward);
+            Near(YawForward(3f), monitor.transform.forward, 1e-3f);
             Assert.Equal(12f, monitor.fieldOfView, 3);
-            Close(new Vector3(0f, 2.5f, 1f) + YawForward(3f) * 0.2f, monitor.transform.position);
+            Near(new Vector3(0f, 2.5f, 1f) + YawForward(3f) * 0.2f, monitor.transform.position, 1e-3f);
             Transform aim = VehicleCameraCycle.GetWeaponAimTransform(host.Player);
             Assert.Same(aim, host.Player.cameraTransform);
-            Close(monitor.transform.forward, aim.forward);
+            Near(monitor.transform.forward, aim.forward, 1e-3f);
 
             Input.HoldKey(KeyCode.LeftControl);
             try
@@ -210,7 +177,7 @@ public class ScopeTests
         {
             host.Vehicle.Mount(host.Player, 1);
             host.Frames(2);
-            SwitchTo(host, VehicleCameraModeType.DefaultThirdPerson);
+            CycleTo(host, VehicleCameraModeType.DefaultThirdPerson);
             host.Frames(1);
             Input.SetAxis("Mouse X", 20f);
             Input.SetAxis("Mouse ScrollWheel", 0.1f);
@@ -234,11 +201,11 @@ public class ScopeTests
             ConnectionManager.Receive(relayed.Data, null, host.World);
             host.Frames(1);
             Camera monitor = MonitorCamera();
-            Close(controllerView * Vector3.forward, monitor.transform.forward);
+            Near(controllerView * Vector3.forward, monitor.transform.forward, 1e-3f);
             Assert.Equal(12f, monitor.fieldOfView, 3);
 
             host.Frames(40);
-            Close(Vector3.forward, monitor.transform.forward);
+            Near(Vector3.forward, monitor.transform.forward, 1e-3f);
         }
         finally
         {
@@ -288,7 +255,7 @@ public class ScopeTests
         {
             host.Vehicle.Mount(host.Player, 0);
             host.Frames(2);
-            SwitchTo(host, VehicleCameraModeType.CameraXML_360);
+            CycleTo(host, VehicleCameraModeType.CameraXML_360);
             Input.HoldKey(KeyCode.Mouse1);
             host.Frames(1);
             Input.ReleaseKey(KeyCode.Mouse1);
@@ -303,9 +270,9 @@ public class ScopeTests
         {
             host.Vehicle.Mount(host.Player, 0);
             host.Frames(2);
-            SwitchTo(host, VehicleCameraModeType.WeaponScope);
+            CycleTo(host, VehicleCameraModeType.WeaponScope);
             Transform v = Crosshair().transform.Find("V");
-            Close(new Vector3(8f * 0.0009f, 60f * 0.0009f, 1f), v.localScale, 1e-6f);
+            Near(new Vector3(8f * 0.0009f, 60f * 0.0009f, 1f), v.localScale, 1e-6f);
             Color c = v.GetComponent<Renderer>().sharedMaterial.color;
             Assert.Equal((8f, 8f, 8f, 1f), (c.r, c.g, c.b, c.a));
         });
@@ -340,7 +307,7 @@ public class ScopeTests
             host.Vehicle.vehicle.Properties.Classes.Dict.Remove("ScopeMonitorGunner");
             host.Vehicle.Mount(host.Player, 1);
             host.Frames(2);
-            SwitchTo(host, VehicleCameraModeType.DefaultThirdPerson);
+            CycleTo(host, VehicleCameraModeType.DefaultThirdPerson);
             host.Frames(1);
             Vector2 scale = host.Screen.sharedMaterial.GetTextureScale("_MainTex");
             Assert.Equal((-1f, 1f), (scale.x, scale.y));
@@ -349,7 +316,7 @@ public class ScopeTests
             Input.SetAxis("Mouse X", 20f);
             Input.SetAxis("Mouse Y", 20f);
             host.Frames(1);
-            Close(Quaternion.Euler(3f, -3f, 0f) * Vector3.forward, MonitorCamera().transform.forward);
+            Near(Quaternion.Euler(3f, -3f, 0f) * Vector3.forward, MonitorCamera().transform.forward, 1e-3f);
         });
     }
 
@@ -386,7 +353,7 @@ public class ScopeTests
             cm.IsServer = false;
             ConnectionManager.Receive(SyncBytes(10f), null, host.World);
             host.Frames(1);
-            Close(Vector3.forward, monitor.transform.forward);
+            Near(Vector3.forward, monitor.transform.forward, 1e-3f);
             Assert.Empty(cm.Outbox);
 
             host.World.remote = true;

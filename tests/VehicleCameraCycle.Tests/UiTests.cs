@@ -6,6 +6,7 @@ using System.Linq;
 using UnityEngine;
 using WelbeNix;
 using Xunit;
+using static CameraTests;
 using HotZoneTypes = NavObjectCompassSettings.HotZoneSettings.HotZoneTypes;
 using OnScreenIcon = XUiC_OnScreenIcons.OnScreenIcon;
 
@@ -24,18 +25,15 @@ namespace ZenvovanRoot
 
 public class UiTests
 {
-    private static readonly string XmlPath = Path.Combine(
-        Path.GetDirectoryName(typeof(VehicleCameraCycle).Assembly.Location), "Config", "CameraConfigs.xml");
-
     [Fact]
     public void ConsoleReloadRereadsTheXmlAndRebuildsTheModes()
     {
-        string original = File.ReadAllText(XmlPath);
-        GameHost host = InVehicle(0);
+        string original = File.ReadAllText(ConfigPath);
+        GameHost host = Start(seat: 0);
         Assert.Contains(VehicleCameraCycle.Instance.cameraModes, m => m.modeType == VehicleCameraModeType.CinematicCamera);
         try
         {
-            File.WriteAllText(XmlPath, "<CameraConfigs><CinematicCamera cinematic=\"false\" filter=\"true\"/></CameraConfigs>");
+            File.WriteAllText(ConfigPath, "<CameraConfigs><CinematicCamera cinematic=\"false\" filter=\"true\"/></CameraConfigs>");
             List<string> lines = SdtdConsole.Instance.ExecuteSync("reloadcameraxml", null);
 
             Assert.Contains("[CameraXML] Camera XML reloaded successfully.", lines);
@@ -43,7 +41,7 @@ public class UiTests
         }
         finally
         {
-            File.WriteAllText(XmlPath, original);
+            File.WriteAllText(ConfigPath, original);
             SdtdConsole.Instance.ExecuteSync("rcxml", null);
         }
     }
@@ -71,8 +69,8 @@ public class UiTests
     [Fact]
     public void CompassPlacesIconsFromTheVehicleCameraYawAndFromThePlayerCameraOnFoot()
     {
-        GameHost host = InVehicle(0);
-        SelectMode(VehicleCameraModeType.CameraXML_360);
+        GameHost host = Start(seat: 0);
+        CycleTo(host, VehicleCameraModeType.CameraXML_360);
         Input.SetAxis("Mouse X", -60f);
         host.Frames(1);
         // The game's own camera script has turned its camera back before the UI updates.
@@ -84,9 +82,9 @@ public class UiTests
         // its slot reused; waypoint 1 (left) comes into the band; waypoint 2 (behind) sits in the
         // left corner.
         Assert.Equal(2, sprites.Count);
-        Near(new Vector3(153.89f, -16f, 0f), sprites[0].transform.localPosition);
+        Near(new Vector3(153.89f, -16f, 0f), sprites[0].transform.localPosition, 0.05f);
         Assert.Equal(Color.white, sprites[0].color);
-        Near(new Vector3(44.75f, -16f, 0f), sprites[1].transform.localPosition);
+        Near(new Vector3(44.75f, -16f, 0f), sprites[1].transform.localPosition, 0.05f);
 
         host.Vehicle.Dismount(host.Player);
         host.Frames(2);
@@ -94,7 +92,7 @@ public class UiTests
         host.Camera.transform.rotation = Quaternion.LookRotation(new Vector3(22f, 0f, 50f));
         sprites = host.UpdateCompass().sprites;
         Assert.Equal(3, sprites.Count);
-        Near(new Vector3(200f, -16f, 0f), sprites[0].transform.localPosition);
+        Near(new Vector3(200f, -16f, 0f), sprites[0].transform.localPosition, 0.05f);
     }
 
     [Theory]
@@ -121,7 +119,7 @@ public class UiTests
             return;
         }
         Assert.Equal(1, used);
-        Near(new Vector3(expectedX, -16f, 0f), host.Compass.waypointSpriteList[0].transform.localPosition);
+        Near(new Vector3(expectedX, -16f, 0f), host.Compass.waypointSpriteList[0].transform.localPosition, 0.05f);
     }
 
     [Theory]
@@ -143,7 +141,7 @@ public class UiTests
 
         Assert.Equal(2, sprites.Count);
         Assert.Equal(hot ? "hotzone" : "waypoint", sprites[0].spriteName);
-        Near(hot ? new Vector3(200f, -24f, 0f) : new Vector3(338f, -16f, 0f), sprites[0].transform.localPosition);
+        Near(hot ? new Vector3(200f, -24f, 0f) : new Vector3(338f, -16f, 0f), sprites[0].transform.localPosition, 0.05f);
         Assert.Equal("next", sprites[1].spriteName);
     }
 
@@ -241,7 +239,7 @@ public class UiTests
             host.Frames(1);
             host.Vehicle.Mount(host.Player, 0);
             host.Frames(1);
-            SelectMode(VehicleCameraModeType.UnityCamera180);
+            CycleTo(host, VehicleCameraModeType.UnityCamera180);
             Input.SetAxis("Mouse X", 30.5f);
             host.Frames(1);
             // Between the mod's LateUpdate and the UI the game's camera may point elsewhere.
@@ -250,7 +248,7 @@ public class UiTests
             Assert.DoesNotContain(",", rotation);
             Assert.Equal(20.5f, float.Parse(rotation, CultureInfo.InvariantCulture), 2);
 
-            SelectMode(VehicleCameraModeType.UnityCamera360);
+            CycleTo(host, VehicleCameraModeType.UnityCamera360);
             Input.SetAxis("Mouse X", 40f);
             host.Frames(1);
             host.Camera.transform.rotation = Quaternion.Euler(0f, 123f, 0f);
@@ -274,8 +272,8 @@ public class UiTests
     [Fact]
     public void OnScreenIconsInAVehicleProjectThroughTheCameraModePose()
     {
-        GameHost host = InVehicle(0);
-        SelectMode(VehicleCameraModeType.CameraXML_360);
+        GameHost host = Start(seat: 0);
+        CycleTo(host, VehicleCameraModeType.CameraXML_360);
         Input.SetAxis("Mouse X", -20f);
         host.Frames(1);
         VehicleCameraCycle.Instance.GetCameraPose(out Vector3 pos, out Quaternion rot);
@@ -288,13 +286,13 @@ public class UiTests
         var duplicate = new OnScreenIcon { Transform = new GameObject("dup").transform, NavObject = originals[0].NavObject, Owner = host.Icons, ScreenSettings = originals[0].ScreenSettings };
         icons.Add(duplicate);
 
-        Vector3? first = Place(host, originals[0]);
-        Vector3? behind = Place(host, originals[2]);
+        Vector3? first = host.UpdateIcon(originals[0]);
+        Vector3? behind = host.UpdateIcon(originals[2]);
 
         Vector3 vp = Viewport(host.Camera, pos, rot, originals[0].NavObject.GetPosition() + new Vector3(0f, 1f, 0f));
-        Near(ToXui(host, vp), first.Value);
+        Near(ToXui(host, vp), first.Value, 0.05f);
         Assert.Null(behind);
-        Near(new Vector3(0f, 1.6f, -10f), camT.position);
+        Near(new Vector3(0f, 1.6f, -10f), camT.position, 0.05f);
         Assert.Equal(Quaternion.identity, camT.rotation);
         Assert.True(duplicate.ReadyForUnload);
         Assert.False(duplicate.Transform.gameObject.activeSelf);
@@ -304,7 +302,7 @@ public class UiTests
     [Fact]
     public void OnScreenIconsOffScreenClampToTheEdges()
     {
-        GameHost host = InVehicle(0);
+        GameHost host = Start(seat: 0);
         // Default third person: the live camera at (0,1.6,-10) looking along +Z is the view.
         Camera cam = host.Camera;
 
@@ -318,18 +316,18 @@ public class UiTests
 
         // Ahead, far to the left: x clamped 30 px inside the edge.
         Vector3 left = new Vector3(-30f, 1f, 10f);
-        Near(new Vector3(-930f, ToXui(host, cam.WorldToViewportPoint(left)).y, 0f), Place(host, Icon(left, NavObjectScreenSettings.ShowTextTypes.None)).Value);
+        Near(new Vector3(-930f, ToXui(host, cam.WorldToViewportPoint(left)).y, 0f), host.UpdateIcon(Icon(left, NavObjectScreenSettings.ShowTextTypes.None)).Value, 0.05f);
 
         // Behind, to the right and below the eye: x mirrored, y pinned to the top.
         Vector3 behind = new Vector3(10f, 1f, -40f);
         float x = ToXui(host, cam.WorldToViewportPoint(behind)).x;
         Assert.True(x < -100f);
-        Near(new Vector3(-x, 510f, 0f), Place(host, Icon(behind, NavObjectScreenSettings.ShowTextTypes.None)).Value);
+        Near(new Vector3(-x, 510f, 0f), host.UpdateIcon(Icon(behind, NavObjectScreenSettings.ShowTextTypes.None)).Value, 0.05f);
         // With a label the top margin doubles.
-        Near(new Vector3(-x, 480f, 0f), Place(host, Icon(behind, NavObjectScreenSettings.ShowTextTypes.Distance)).Value);
+        Near(new Vector3(-x, 480f, 0f), host.UpdateIcon(Icon(behind, NavObjectScreenSettings.ShowTextTypes.Distance)).Value, 0.05f);
 
         // Behind and above the eye: pinned to the bottom.
-        Assert.Equal(-510f, Place(host, Icon(new Vector3(0f, 20f, -40f), NavObjectScreenSettings.ShowTextTypes.None)).Value.y, 2);
+        Assert.Equal(-510f, host.UpdateIcon(Icon(new Vector3(0f, 20f, -40f), NavObjectScreenSettings.ShowTextTypes.None)).Value.y, 2);
     }
 
     [Fact]
@@ -345,7 +343,7 @@ public class UiTests
 
         // Unclamped off the left edge, and the one behind hidden, as the game itself does.
         Vector3 vp = host.Camera.WorldToViewportPoint(icons[1].NavObject.GetPosition() + new Vector3(0f, 1f, 0f));
-        Near(ToXui(host, vp), positions[1].Value);
+        Near(ToXui(host, vp), positions[1].Value, 0.05f);
         Assert.True(positions[1].Value.x < -1000f);
         Assert.Null(positions[2]);
         Assert.Equal(4, icons.Count);
@@ -357,7 +355,7 @@ public class UiTests
         try
         {
             PlayerPrefs.SetString("ZenvovanKB_vehicleTruck_CameraToggle", "KeyCode.J");
-            GameHost host = InVehicle(0);
+            GameHost host = Start(seat: 0);
             Assert.True(VehicleCameraCycle.IsCurrentMode(VehicleCameraModeType.DefaultThirdPerson));
 
             Input.TapKey(KeyCode.K);
@@ -413,8 +411,8 @@ public class UiTests
     [Fact]
     public void UiCallsFollowTheActiveModeInAVehicleAndThePlayerCameraOnFoot()
     {
-        GameHost host = InVehicle(0);
-        SelectMode(VehicleCameraModeType.CameraXML_360);
+        GameHost host = Start(seat: 0);
+        CycleTo(host, VehicleCameraModeType.CameraXML_360);
         Input.SetAxis("Mouse X", 40f);
         host.Frames(1);
         // The game's camera is back at the player's view when other code asks.
@@ -425,24 +423,24 @@ public class UiTests
         Assert.True(VehicleCameraCycle.IsCurrentMode(VehicleCameraModeType.CameraXML_360));
         Assert.Equal(40f, VehicleCameraCycle.GetCurrentOffsetYaw(), 3);
         VehicleCameraCycle.Instance.GetCameraPose(out Vector3 pos, out Quaternion rot);
-        Near(chase, pos);
+        Near(chase, pos, 0.05f);
         Assert.Equal(turned, rot);
-        Near(chase, VehicleCameraCycle.GetCameraPositionForUI(host.Player));
+        Near(chase, VehicleCameraCycle.GetCameraPositionForUI(host.Player), 0.05f);
         VehicleCameraCycle.GetCameraDirectionForUI(host.Player, out Vector3 forward, out Vector3 right);
-        Near(turned * Vector3.forward, forward);
-        Near(turned * Vector3.right, right);
+        Near(turned * Vector3.forward, forward, 0.05f);
+        Near(turned * Vector3.right, right, 0.05f);
         Assert.Same(host.Camera.transform, VehicleCameraCycle.GetWeaponAimTransform(host.Player));
 
         // The gunner seat's third-person view hands the look to the scope monitor, so aim
         // follows its scope.
         host.Vehicle.Mount(host.Player, 1);
         host.Frames(1);
-        SelectMode(VehicleCameraModeType.DefaultThirdPerson);
+        CycleTo(host, VehicleCameraModeType.DefaultThirdPerson);
         host.Frames(1);
         // Even once the game points the player's aim at its camera again.
         host.Player.cameraTransform = host.Camera.transform;
         Assert.True(VehicleCameraCycle.TryGetScopeMonitorAimTransform(host.Player, out Transform aim));
-        Near(new Vector3(0f, 2.5f, 1f), aim.position);
+        Near(new Vector3(0f, 2.5f, 1f), aim.position, 0.05f);
         Assert.Same(aim, VehicleCameraCycle.GetWeaponAimTransform(host.Player));
 
         host.Vehicle.Dismount(host.Player);
@@ -452,30 +450,10 @@ public class UiTests
         Assert.Equal(0f, VehicleCameraCycle.GetCurrentOffsetYaw());
         Assert.False(VehicleCameraCycle.TryGetScopeMonitorAimTransform(host.Player, out _));
         Assert.Same(host.Camera.transform, VehicleCameraCycle.GetWeaponAimTransform(host.Player));
-        Near(host.Camera.transform.position, VehicleCameraCycle.GetCameraPositionForUI(host.Player));
+        Near(host.Camera.transform.position, VehicleCameraCycle.GetCameraPositionForUI(host.Player), 0.05f);
         VehicleCameraCycle.GetCameraDirectionForUI(host.Player, out forward, out right);
-        Near(Vector3.right, forward);
-        Near(Vector3.back, right);
-    }
-
-    private static GameHost InVehicle(int seat)
-    {
-        GameHost host = GameHost.Start();
-        host.Frames(1);
-        host.Vehicle.Mount(host.Player, seat);
-        host.Frames(1);
-        return host;
-    }
-
-    // Taps the camera key until the mode is active.
-    private static void SelectMode(VehicleCameraModeType type)
-    {
-        for (int i = 0; i < 12 && !VehicleCameraCycle.IsCurrentMode(type); i++)
-        {
-            Input.TapKey(KeyCode.K);
-            EngineHost.Frame();
-        }
-        Assert.True(VehicleCameraCycle.IsCurrentMode(type));
+        Near(Vector3.right, forward, 0.05f);
+        Near(Vector3.back, right, 0.05f);
     }
 
     private static NavObject AddNav(Vector3 position, NavObjectCompassSettings settings)
@@ -483,13 +461,6 @@ public class UiTests
         var nav = new NavObject { TrackedPosition = position, CurrentCompassSettings = settings };
         NavObjectManager.Instance.NavObjectList.Add(nav);
         return nav;
-    }
-
-    private static Vector3? Place(GameHost host, OnScreenIcon icon)
-    {
-        int depth = 0;
-        icon.Update(Vector3.zero, host.Player.GetPosition(), host.Camera.transform.forward, host.Xui, ref depth);
-        return icon.Transform.localPosition == NavObject.InvalidPos ? (Vector3?)null : icon.Transform.localPosition;
     }
 
     // Where a camera at the given pose sees a point.
@@ -507,10 +478,5 @@ public class UiTests
     {
         Vector3 p = host.Xui.TranslateScreenVectorToXuiVector(new Vector3(vp.x * Screen.width, vp.y * Screen.height, 0f));
         return new Vector3(p.x, p.y, 0f);
-    }
-
-    private static void Near(Vector3 expected, Vector3 actual, float tolerance = 0.05f)
-    {
-        Assert.True((expected - actual).magnitude <= tolerance, "expected " + expected + " but was " + actual);
     }
 }
