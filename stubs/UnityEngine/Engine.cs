@@ -48,8 +48,15 @@ namespace UnityEngine
             Physics.groundHeight = null;
         }
 
-        private static int ExecutionOrder(MonoBehaviour b) =>
-            b.GetType().GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+        private static readonly Dictionary<Type, int> executionOrders = new Dictionary<Type, int>();
+
+        private static int ExecutionOrder(MonoBehaviour b)
+        {
+            Type type = b.GetType();
+            if (!executionOrders.TryGetValue(type, out int order))
+                executionOrders[type] = order = type.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+            return order;
+        }
 
         // Calls a message method by name, private ones included, as the engine does; an exception
         // is logged and the frame goes on.

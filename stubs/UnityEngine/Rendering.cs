@@ -57,7 +57,7 @@ namespace UnityEngine
         public Vector3 WorldToViewportPoint(Vector3 position)
         {
             Vector3 local = Quaternion.Inverse(transform.rotation) * (position - transform.position);
-            float tanHalf = Mathf.Abs(local.z) < 1e-6f ? 1e6f : (float)System.Math.Tan(fieldOfView * Mathf.Deg2Rad * 0.5f);
+            float tanHalf = (float)System.Math.Tan(fieldOfView * Mathf.Deg2Rad * 0.5f);
             float aspect = (float)Screen.width / Screen.height;
             float z = Mathf.Abs(local.z) < 1e-6f ? 1e-6f : local.z;
             return new Vector3(
