@@ -1245,9 +1245,6 @@ namespace WelbeNix
                 }
                 float sensitivity = GetMouseSensitivityForMode(sensKey);
 
-                // Scope-monitor specific mouse sensitivity scale.
-                if (monitorCapture) sensitivity *= scopeMonitorMouseSensitivityMultiplier;
-
                 // Without a configured WeaponScope sensitivity use a low default.
                 if (string.Equals(sensKey, VehicleCameraModeType.WeaponScope.ToString(),
                         StringComparison.OrdinalIgnoreCase)
@@ -1255,6 +1252,10 @@ namespace WelbeNix
                 {
                     sensitivity = 0.15f;
                 }
+
+                // Scope-monitor specific mouse sensitivity scale, applied after the default so it
+                // scales whichever sensitivity is used.
+                if (monitorCapture) sensitivity *= scopeMonitorMouseSensitivityMultiplier;
 
                 dx = mouseDx * sensitivity;
                 float md = mouseDy * sensitivity;

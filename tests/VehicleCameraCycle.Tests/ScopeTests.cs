@@ -125,7 +125,7 @@ public class ScopeTests
     [Fact]
     public void MonitorFeedsScreenAndWhileInControlTurnsZoomsAndCarriesTheAimUntilReleased()
     {
-        WithConfig("<ScopeMonitor brightness=\"3\"/>", host =>
+        WithConfig("<ScopeMonitor brightness=\"3\" mouseSensitivityMultiplier=\"3\"/>", host =>
         {
             host.Screen.sharedMaterial.SetColor("_EmissionColor", Color.clear);
             host.Vehicle.Mount(host.Player, 1);
@@ -142,13 +142,13 @@ public class ScopeTests
             Assert.Equal(3f, screen.GetColor("_EmissionColor").r);
             Near(new Vector3(0f, 2.5f, 1f), monitor.transform.position, 1e-3f);
 
-            // Unconfigured sensitivity 0.15: 20 to the right turns the view 3 degrees.
+            // Unconfigured sensitivity 0.15 times the multiplier 3: 20 to the right turns the view 9 degrees.
             Input.SetAxis("Mouse X", 20f);
             Input.SetAxis("Mouse ScrollWheel", 0.1f);
             host.Frames(1);
-            Near(YawForward(3f), monitor.transform.forward, 1e-3f);
+            Near(YawForward(9f), monitor.transform.forward, 1e-3f);
             Assert.Equal(12f, monitor.fieldOfView, 3);
-            Near(new Vector3(0f, 2.5f, 1f) + YawForward(3f) * 0.2f, monitor.transform.position, 1e-3f);
+            Near(new Vector3(0f, 2.5f, 1f) + YawForward(9f) * 0.2f, monitor.transform.position, 1e-3f);
             Transform aim = VehicleCameraCycle.GetWeaponAimTransform(host.Player);
             Assert.Same(aim, host.Player.cameraTransform);
             Near(monitor.transform.forward, aim.forward, 1e-3f);
