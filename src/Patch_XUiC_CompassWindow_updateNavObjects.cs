@@ -163,13 +163,13 @@ public class Patch_XUiC_CompassWindow_updateNavObjects
                     __instance.waypointSpriteList[waypointSpriteIndex].color =
                         Color.Lerp(hc1, hc2, hotPulse * 4f);
                     // Moves to the next slot because this one is now the overlay; the
-                    // vertical-icon block below writes to that next slot.
+                    // vertical-icon block below writes to that next slot when the pool has one.
                     waypointSpriteIndex++;
                     usePlaceBlock = false;
                 }
             }
 
-            if (settings.ShowVerticalCompassIcons)
+            if (settings.ShowVerticalCompassIcons && waypointSpriteIndex < __instance.waypointSpriteList.Count)
             {
                 __instance.waypointSpriteList[waypointSpriteIndex].flip = UIBasicSprite.Flip.Nothing;
                 float eyeY = localPlayer.GetPosition().y - Origin.position.y;
@@ -206,8 +206,9 @@ public class Patch_XUiC_CompassWindow_updateNavObjects
             __instance.waypointSpriteList[waypointSpriteIndex].color =
                 navObj.UseOverrideColor ? navObj.OverrideColor : settings.Color;
 
-            // The pulse only applies within 6 units, measured in 3D from the reference entity.
-            if (settings.HasPulse && (navPosV3 - posEnt.GetPosition()).magnitude <= 6.0)
+            // The pulse only applies within 6 units, measured in 3D from the reference entity in
+            // the same space as navXZ.
+            if (settings.HasPulse && (navPosV3 + Origin.position - posEnt.GetPosition()).magnitude <= 6.0)
             {
                 Color pammFrom = navObj.UseOverrideColor ? navObj.OverrideColor : settings.Color;
                 float pammPmg  = Mathf.PingPong(Time.time, 0.5f);

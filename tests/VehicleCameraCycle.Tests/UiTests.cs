@@ -224,6 +224,12 @@ public class UiTests
         for (int i = 0; i < 10; i++)
             AddNav(new Vector3(i, 0f, 20f), new NavObjectCompassSettings { IconClamped = true });
         Assert.Equal(6, host.UpdateCompass().sprites.Count);
+
+        // A hot zone with vertical icons in the last slot: its overlay fills the pool and the
+        // vertical icon has no slot left.
+        var hotZone = new NavObjectCompassSettings.HotZoneSettings { HotZoneType = HotZoneTypes.Custom, CustomDistance = 1000f, SpriteName = "hotzone" };
+        manager.NavObjectList.Insert(10, new NavObject { TrackedPosition = new Vector3(0f, 0f, 20f), CurrentCompassSettings = new NavObjectCompassSettings { HotZone = hotZone, ShowVerticalCompassIcons = true } });
+        Assert.Equal("hotzone", host.UpdateCompass().sprites[5].spriteName);
     }
 
     [Fact]
