@@ -2098,6 +2098,8 @@ namespace WelbeNix
                     scopeMonitorCamera.fieldOfView = Mathf.Clamp(finalFov, weaponScopeMinFov, weaponScopeMaxFov);
                     scopeMonitorLockedCameraRotation = finalRotation;
                     scopeMonitorCameraLockActive = false;
+                    // Capture has ended, so taking control again starts from the view shown now.
+                    scopeMonitorCaptureActive = false;
                     scopeMonitorCamera.enabled = true;
                     return;
                 }
@@ -2479,11 +2481,14 @@ namespace WelbeNix
 
             int desiredSize = Mathf.Clamp(scopeMonitorTextureSize, 128, 2048);
             // The texture is rebuilt only when the configured size changes. The old one is
-            // released first so its GPU memory is freed.
+            // released and destroyed first so its GPU memory and native object are freed.
             if (scopeMonitorTexture == null || scopeMonitorTexture.width != desiredSize || scopeMonitorTexture.height != desiredSize)
             {
                 if (scopeMonitorTexture != null)
+                {
                     scopeMonitorTexture.Release();
+                    Destroy(scopeMonitorTexture);
+                }
 
                 // A square render target with a 16-bit depth buffer. Its side comes from
                 // textureSize, which is clamped to 128..2048.

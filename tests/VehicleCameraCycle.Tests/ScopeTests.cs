@@ -157,6 +157,7 @@ public class ScopeTests
             try
             {
                 Input.SetAxis("Mouse X", 20f);
+                host.Vehicle.transform.rotation = Quaternion.Euler(0f, 30f, 0f);
                 host.Frames(1);
                 Assert.Same(host.Camera.transform, host.Player.cameraTransform);
                 Assert.Same(host.Camera.transform, VehicleCameraCycle.GetWeaponAimTransform(host.Player));
@@ -165,6 +166,9 @@ public class ScopeTests
             {
                 Input.ReleaseKey(KeyCode.LeftControl);
             }
+            // Control taken again starts from the view shown meanwhile, along the turned vehicle.
+            host.Frames(1);
+            Near(YawForward(30f), monitor.transform.forward, 1e-3f);
         });
     }
 
