@@ -41,9 +41,9 @@ namespace WelbeNix
         {
             try
             {
-                var veh = VehicleCameraCycle.Instance;
+                var vcc = VehicleCameraCycle.Instance;
                 // Only runs when mounted in a vehicle; on foot, the vanilla placement is kept.
-                if (veh == null || veh.player == null || !(veh.player.AttachedToEntity is EntityVehicle))
+                if (vcc == null || vcc.player == null || !(vcc.player.AttachedToEntity is EntityVehicle))
                     return; // only patch for vehicles where camera state matters.
 
                 // reuse nested type & fields
@@ -61,11 +61,11 @@ namespace WelbeNix
                 if (navObj == null || screenSettings == null) return;
 
                 // nav-object base world position + ScreenSettings.Offset
-                Vector3 vector = navObj.GetPosition() + screenSettings.Offset;
+                Vector3 iconPosition = navObj.GetPosition() + screenSettings.Offset;
                 if (screenSettings.UseHeadOffset && navObj.TrackType == NavObject.TrackTypes.Entity && navObj.TrackedEntity != null)
                 {
-                    vector.y += navObj.TrackedEntity.GetEyeHeight();
-                    vector += navObj.TrackedEntity.EntityClass.NavObjectHeadOffset;
+                    iconPosition.y += navObj.TrackedEntity.GetEyeHeight();
+                    iconPosition += navObj.TrackedEntity.EntityClass.NavObjectHeadOffset;
                 }
 
                 // Use the vehicle camera; fall back to the player's final
@@ -73,10 +73,10 @@ namespace WelbeNix
                 // When a vehicle-camera mode is active we temporarily override the
                 // camera's world pose with the computed pose (camPos/camRot) so
                 // WorldToViewportPoint maps icon positions correctly in yaw/pitch.
-                var vehCamComp = veh.cameraController?.GetComponent<Camera>();
+                var vehCamComp = vcc.cameraController?.GetComponent<Camera>();
                 Camera vehicleCam = vehCamComp != null
                     ? vehCamComp
-                    : (veh.player?.finalCamera ?? Camera.main);
+                    : (vcc.player?.finalCamera ?? Camera.main);
                 if (vehicleCam == null) return;
 
                 // The default third-person mode already uses the real camera pose; all other modes
@@ -85,7 +85,7 @@ namespace WelbeNix
                 if (needsPoseOverride)
                 {
                     Vector3 chkPos; Quaternion chkRot;
-                    veh.GetCameraPose(out chkPos, out chkRot);
+                    vcc.GetCameraPose(out chkPos, out chkRot);
                     // A zero position means no computed pose is available, so the live camera
                     // transform is used as it is.
                     if (chkPos == Vector3.zero) needsPoseOverride = false;
@@ -99,13 +99,13 @@ namespace WelbeNix
                     // restored.
                     savedPos = vehicleCam.transform.position;
                     savedRot = vehicleCam.transform.rotation;
-                    Vector3 vehPos; Quaternion vehRot;
-                    veh.GetCameraPose(out vehPos, out vehRot);
-                    vehicleCam.transform.SetPositionAndRotation(vehPos, vehRot);
+                    Vector3 camPos; Quaternion camRot;
+                    vcc.GetCameraPose(out camPos, out camRot);
+                    vehicleCam.transform.SetPositionAndRotation(camPos, camRot);
                 }
-                Vector3 vector2 = vehicleCam.WorldToViewportPoint(vector);
+                Vector3 viewportPoint = vehicleCam.WorldToViewportPoint(iconPosition);
                 // A z of zero or less means the target is behind the camera.
-                bool flag = vector2.z <= 0f;
+                bool isBehindCamera = viewportPoint.z <= 0f;
                 if (needsPoseOverride)
                 {
                     vehicleCam.transform.SetPositionAndRotation(savedPos, savedRot);
@@ -118,32 +118,31 @@ namespace WelbeNix
                     // The top margin leaves room for a 30px label when text is shown, e.g. 60/1080
                     // of the screen.
                     float topMarginV = (30f + labelH) / Screen.height;
-                    if (flag)
+                    if (isBehindCamera)
                     {
                         // For targets behind the camera, x is mirrored and y is pinned to the top
                         // or bottom, so the icon points to the nearer edge.
-                        vector2.x = 1f - vector2.x;
-                        vector2.y = vector2.y >= 0.5f ? 1f - topMarginV : topMarginV;
+                        viewportPoint.x = 1f - viewportPoint.x;
+                        viewportPoint.y = viewportPoint.y >= 0.5f ? 1f - topMarginV : topMarginV;
                     }
-                    vector2.x = Mathf.Clamp(vector2.x, iconMargin, 1f - iconMargin);
-                    vector2.y = Mathf.Clamp(vector2.y, topMarginV, 1f - iconMarginV);
-                    vector = new Vector3(vector2.x * (float)Screen.width, vector2.y * (float)Screen.height, 0f);
+                    viewportPoint.x = Mathf.Clamp(viewportPoint.x, iconMargin, 1f - iconMargin);
+                    viewportPoint.y = Mathf.Clamp(viewportPoint.y, topMarginV, 1f - iconMarginV);
+                    iconPosition = new Vector3(viewportPoint.x * Screen.width, viewportPoint.y * Screen.height, 0f);
                 }
                 else
                 {
-                    if (flag)
+                    if (isBehindCamera)
                     {
                         // Without off-screen display, icons behind the camera are moved to the
                         // invalid position to hide them.
                         tr.localPosition = NavObject.InvalidPos;
                         return;
                     }
-                    vector = new Vector3(vector2.x * (float)Screen.width, vector2.y * (float)Screen.height, 0f);
+                    iconPosition = new Vector3(viewportPoint.x * Screen.width, viewportPoint.y * Screen.height, 0f);
                 }
 
                 // use the XUi instance passed to the hook (no need to call XUiC_OnScreenIcons.xui which is an instance property)
-                XUi xuiRef = xui;
-                if (xuiRef == null) return;
+                if (xui == null) return;
                 // cleanup duplicate child icons for the same NavObject in a single screenIconList
                 try
                 {
@@ -174,8 +173,8 @@ namespace WelbeNix
                 catch { }
 
                 // Converts screen pixels to XUi units so the icon matches the UI scale.
-                Vector3 vector2p = xuiRef.TranslateScreenVectorToXuiVector(vector);
-                tr.localPosition = new Vector3(vector2p.x, vector2p.y, 0f);
+                Vector3 xuiPosition = xui.TranslateScreenVectorToXuiVector(iconPosition);
+                tr.localPosition = new Vector3(xuiPosition.x, xuiPosition.y, 0f);
                 tr.gameObject.SetActive(true);
             }
             catch (Exception ex)
