@@ -57,11 +57,11 @@ public class Patch_XUiC_CompassWindow_updateNavObjects
             && vcc.currentModeIndex < vcc.cameraModes.Count)
         {
             // Use the live camera rotation directly (smoothly updated every frame)
-            Quaternion lc = vcc.cameraModes[vcc.currentModeIndex].computedRotation;
+            Quaternion liveRotation = vcc.cameraModes[vcc.currentModeIndex].computedRotation;
             // Flattening onto the ground plane drops camera pitch, so looking up or down does not
             // shift icons sideways.
-            camForward = Vector3.ProjectOnPlane(lc * Vector3.forward, Vector3.up).normalized;
-            camRight   = Vector3.ProjectOnPlane(lc * Vector3.right,   Vector3.up).normalized;
+            camForward = Vector3.ProjectOnPlane(liveRotation * Vector3.forward, Vector3.up).normalized;
+            camRight   = Vector3.ProjectOnPlane(liveRotation * Vector3.right,   Vector3.up).normalized;
         }
         else
         {
@@ -112,7 +112,7 @@ public class Patch_XUiC_CompassWindow_updateNavObjects
 
             float maxDist = navObj.GetMaxDistance(settings, localPlayer);
             // A max distance of -1 means no upper limit.
-            if (maxDist != -1.0 && navDist > (double)maxDist) continue;
+            if (maxDist != -1.0 && navDist > maxDist) continue;
 
             // Cleared when the hot-zone overlay takes this slot, which then skips normal compass
             // placement below.
@@ -150,18 +150,16 @@ public class Patch_XUiC_CompassWindow_updateNavObjects
                         (INGUIAtlas)__instance.xui.GetAtlasByName("UIAtlas", settings.HotZone.SpriteName);
                     __instance.waypointSpriteList[waypointSpriteIndex].spriteName  = settings.HotZone.SpriteName;
                     __instance.waypointSpriteList[waypointSpriteIndex].SetDimensions(
-                        (int)(25.0 * (double)hotScale),
-                        (int)(25.0 * (double)hotScale));
+                        (int)(25.0 * hotScale),
+                        (int)(25.0 * hotScale));
                     // Hot-zone icons always sit at the strip centre, below the normal icon row at
                     // -16.
                     __instance.waypointSpriteList[waypointSpriteIndex].transform.localPosition =
                         new Vector3(compassHalf, -24f);
-                    Color hc1 = settings.HotZone.Color;
-                    Color hc2 = Color.red;
                     // hotPulse * 4 spans 0 to 1, so the colour goes fully from the hot-zone colour
                     // to red and back.
                     __instance.waypointSpriteList[waypointSpriteIndex].color =
-                        Color.Lerp(hc1, hc2, hotPulse * 4f);
+                        Color.Lerp(settings.HotZone.Color, Color.red, hotPulse * 4f);
                     // Moves to the next slot because this one is now the overlay; the
                     // vertical-icon block below writes to that next slot when the pool has one.
                     waypointSpriteIndex++;
@@ -210,13 +208,13 @@ public class Patch_XUiC_CompassWindow_updateNavObjects
             // the same space as navXZ.
             if (settings.HasPulse && (navPosV3 + Origin.position - posEnt.GetPosition()).magnitude <= 6.0)
             {
-                Color pammFrom = navObj.UseOverrideColor ? navObj.OverrideColor : settings.Color;
-                float pammPmg  = Mathf.PingPong(Time.time, 0.5f);
+                Color pulseFrom = navObj.UseOverrideColor ? navObj.OverrideColor : settings.Color;
+                float pulsePhase = Mathf.PingPong(Time.time, 0.5f);
                 __instance.waypointSpriteList[waypointSpriteIndex].color =
-                    Color.Lerp(Color.grey, pammFrom, pammPmg * 4f);
-                // pammPmg runs 0 to 0.5, so the scale grows by up to 0.25 in the second half of
+                    Color.Lerp(Color.grey, pulseFrom, pulsePhase * 4f);
+                // pulsePhase runs 0 to 0.5, so the scale grows by up to 0.25 in the second half of
                 // the cycle.
-                if (pammPmg > 0.25f) iconScale += pammPmg - 0.25f;
+                if (pulsePhase > 0.25f) iconScale += pulsePhase - 0.25f;
             }
 
             __instance.waypointSpriteList[waypointSpriteIndex].atlas =
@@ -225,8 +223,8 @@ public class Patch_XUiC_CompassWindow_updateNavObjects
 
             __instance.waypointSpriteList[waypointSpriteIndex]
                 .SetDimensions(
-                    (int)(25.0 * (double)iconScale),
-                    (int)(25.0 * (double)iconScale));
+                    (int)(25.0 * iconScale),
+                    (int)(25.0 * iconScale));
 
             if (Vector2.Dot(dirXZ, compFwd) >= 0.75f)
             {
@@ -246,19 +244,19 @@ public class Patch_XUiC_CompassWindow_updateNavObjects
 
             if (!navObj.IsActive)
             {
-                Color ac = navObj.UseOverrideColor ? navObj.OverrideColor : settings.Color;
+                Color baseColor = navObj.UseOverrideColor ? navObj.OverrideColor : settings.Color;
                 // A MinFadePercent of -1 turns fading off, so inactive icons keep their full
                 // colour.
-                if (!(settings.MinFadePercent == -1.0))
+                if (settings.MinFadePercent != -1.0)
                 {
-                    if ((double)settings.MinFadePercent > (double)iconScale)
+                    if (settings.MinFadePercent > iconScale)
                         iconScale = settings.MinFadePercent;
                     // The colour is multiplied by the scale, so alpha also fades; the icon size
                     // was already set above.
-                    __instance.waypointSpriteList[waypointSpriteIndex].color = ac * iconScale;
+                    __instance.waypointSpriteList[waypointSpriteIndex].color = baseColor * iconScale;
                 }
                 else
-                    __instance.waypointSpriteList[waypointSpriteIndex].color = ac;
+                    __instance.waypointSpriteList[waypointSpriteIndex].color = baseColor;
             }
 
             waypointSpriteIndex++;
