@@ -1210,9 +1210,8 @@ namespace WelbeNix
                     // Stick input is in degrees per second, 220 for yaw and 160 for pitch, scaled
                     // by frame time. Mouse input is per frame and not scaled.
                     dx = rx * ControllerYawSpeed * Time.deltaTime;
-                    float ctrlDy = ry * ControllerPitchSpeed * Time.deltaTime;
-                    if (GetInvertController()) ctrlDy = -ctrlDy;
-                    dy = ctrlDy;
+                    dy = ry * ControllerPitchSpeed * Time.deltaTime;
+                    if (GetInvertController()) dy = -dy;
                     return true;
                 }
             }
@@ -1258,9 +1257,8 @@ namespace WelbeNix
                 if (monitorCapture) sensitivity *= scopeMonitorMouseSensitivityMultiplier;
 
                 dx = mouseDx * sensitivity;
-                float md = mouseDy * sensitivity;
-                if (GetInvertMouse()) md = -md;
-                dy = md;
+                dy = mouseDy * sensitivity;
+                if (GetInvertMouse()) dy = -dy;
                 return true;
             }
 
@@ -1284,12 +1282,12 @@ namespace WelbeNix
                 var sourceRotationMonitorOnly = scopeMonitorSourceTransform.rotation
                     * Quaternion.Euler(weaponScopeRotationOffsetEuler);
 
-                Quaternion captureBase = scopeMonitorCaptureActive
+                Quaternion captureBaseMonitorOnly = scopeMonitorCaptureActive
                     ? scopeMonitorCaptureBaseRotation
                     : sourceRotationMonitorOnly;
 
                 Quaternion localRotationMonitorOnly = Quaternion.Euler(scopeMonitorPitch, scopeMonitorYaw, 0f);
-                Quaternion combinedRotationMonitorOnly = captureBase * localRotationMonitorOnly;
+                Quaternion combinedRotationMonitorOnly = captureBaseMonitorOnly * localRotationMonitorOnly;
                 // Rebuilds the rotation with world up, which removes any roll that the source bone
                 // or the offset added.
                 rotation = Quaternion.LookRotation(combinedRotationMonitorOnly * Vector3.forward, Vector3.up);
@@ -1308,12 +1306,12 @@ namespace WelbeNix
             Quaternion sourceRotation = source.rotation
                 * Quaternion.Euler(weaponScopeRotationOffsetEuler);
 
-            Quaternion captureBase2 = scopeMonitorCaptureActive
+            Quaternion captureBase = scopeMonitorCaptureActive
                 ? scopeMonitorCaptureBaseRotation
                 : sourceRotation;
 
             Quaternion localRotation = Quaternion.Euler(scopeMonitorPitch, scopeMonitorYaw, 0f);
-            Quaternion combinedRotation = captureBase2 * localRotation;
+            Quaternion combinedRotation = captureBase * localRotation;
             rotation = Quaternion.LookRotation(combinedRotation * Vector3.forward, Vector3.up);
 
             // The camera is pushed forward along the view direction by zoomDistance. This is
@@ -1381,9 +1379,9 @@ namespace WelbeNix
             var device = InputManager.ActiveDevice;
             if (device == null || device == InputDevice.Null)
                 return false;
-            float rs = Mathf.Abs(device.RightStickX.Value);
+            float rx = Mathf.Abs(device.RightStickX.Value);
             float ry = Mathf.Abs(device.RightStickY.Value);
-            return rs > ControllerDeadzone || ry > ControllerDeadzone;
+            return rx > ControllerDeadzone || ry > ControllerDeadzone;
         }
 
         private bool Is360ScopeActive(VehicleCameraModeType modeType, VehicleCameraMode mode)
@@ -1432,13 +1430,13 @@ namespace WelbeNix
                 Bounds bounds = scopeMonitorScreenRenderer.bounds;
                 // The crosshair is sized from the shorter side of the screen bounds, with a floor
                 // of 0.02. For example, a 0.5 x 0.3 screen uses 0.3.
-                float short_side = Mathf.Max(0.02f, Mathf.Min(bounds.size.x, bounds.size.y));
+                float shortSide = Mathf.Max(0.02f, Mathf.Min(bounds.size.x, bounds.size.y));
                 float crosshairLengthScale = (scopeCrosshairSize / 14f) * scopeMonitorCrosshairSizeScale;
                 float crosshairThicknessScaleLocal = (scopeCrosshairThickness / 2f) * scopeMonitorCrosshairThicknessScale;
                 // With the default size 14 and scale 1, the length factor is 1. A 0.3 short side
                 // gives halfLength 0.09 and halfThickness 0.027. The floors below then raise any
                 // smaller values to 0.07 and 0.012.
-                float halfLength = Mathf.Clamp(short_side * 0.30f * crosshairLengthScale, 0.02f, 0.24f);
+                float halfLength = Mathf.Clamp(shortSide * 0.30f * crosshairLengthScale, 0.02f, 0.24f);
                 float halfThickness = Mathf.Clamp(halfLength * 0.30f * crosshairThicknessScaleLocal, 0.004f, 0.09f);
                 // These floors apply after the clamps, so a tiny screen still shows a crosshair of
                 // at least 0.07 by 0.012.
@@ -1767,9 +1765,7 @@ namespace WelbeNix
             if (player == null) return;
 
             // Always cache the current local input for strict vehicle button checks
-            var input = Platform.PlatformManager.NativePlatform.Input;
-            var localInput = input.PrimaryPlayer;
-            this.localInput = localInput;
+            localInput = Platform.PlatformManager.NativePlatform.Input.PrimaryPlayer;
 
             if (!(player.AttachedToEntity is EntityVehicle))
             {
@@ -1806,7 +1802,7 @@ namespace WelbeNix
             cameraController = player.m_vp_FPCamera;
             if (cameraController == null) return;
 
-            string vehType = (entVeh as Entity)?.EntityClass?.entityClassName ?? "veh";
+            string vehType = entVeh?.EntityClass?.entityClassName ?? "veh";
             // Falls back to the alternative action names when the main one is unbound.
             KeyCode freeLookKey = SafeBinds.GetKey(vehType, "FreeLookToggle", KeyCode.None);
             if (freeLookKey == KeyCode.None)
@@ -2268,7 +2264,6 @@ namespace WelbeNix
             // Fallback: pick the newest non-expired, non-negative-seat entry for
             // this vehicle.
             float newestTime = float.MinValue;
-            long newestKey = 0;
             bool found = false;
             scopeMonitorStaleKeys.Clear();
             foreach (var kv in scopeMonitorRemoteStates)
@@ -2289,7 +2284,6 @@ namespace WelbeNix
                 if (!found || s.receivedAt > newestTime)
                 {
                     newestTime = s.receivedAt;
-                    newestKey = kv.Key;
                     state = s;
                     found = true;
                 }
@@ -2706,9 +2700,9 @@ namespace WelbeNix
                 float pitchMax = GetKVFloat(kv, "PitchMax", 35f);
 
                 // -1 means not configured. The mode keeps its existing zoom limits and distance.
-                float szMin = GetKVFloat(kv, "SeatCameraZoomMin", -1f);
-                float szMax = GetKVFloat(kv, "SeatCameraZoomMax", -1f);
-                float sz = GetKVFloat(kv, "SeatCameraZoom", -1f);
+                float seatZoomMin = GetKVFloat(kv, "SeatCameraZoomMin", -1f);
+                float seatZoomMax = GetKVFloat(kv, "SeatCameraZoomMax", -1f);
+                float seatZoom = GetKVFloat(kv, "SeatCameraZoom", -1f);
 
                 for (int i = 0; i < cameraModes.Count; i++)
                 {
@@ -2726,9 +2720,9 @@ namespace WelbeNix
                     mode.pitchMax = pitchMax;
                     mode.isSeatLocked = true;
 
-                    if (szMin >= 0f) mode.zoomMin = szMin;
-                    if (szMax >= 0f) mode.zoomMax = szMax;
-                    if (sz >= 0f) mode.zoomDistance = sz;
+                    if (seatZoomMin >= 0f) mode.zoomMin = seatZoomMin;
+                    if (seatZoomMax >= 0f) mode.zoomMax = seatZoomMax;
+                    if (seatZoom >= 0f) mode.zoomDistance = seatZoom;
                     return i;
                 }
 
@@ -2849,16 +2843,16 @@ namespace WelbeNix
                 var seatInfo = vehConfig.entity.GetAttachedToInfo(seatIndex);
                 var displayProps = vehConfig.Properties.Classes[$"seat{seatIndex}"];
                 Vector3 localRot = Vector3.zero;
-                float gSeatSmoothing = 0f;
+                float seatModeSmoothing = 0f;
                 // Only seat 0 gets seat smoothing, 3.0 by default. A per-seat seatSmoothing
                 // property overrides it. Other seats do not recentre.
                 if (seatIndex == 0)
                 {
-                    gSeatSmoothing = GetSeatSmoothingConfig("Seat", 3.0f);
+                    seatModeSmoothing = GetSeatSmoothingConfig("Seat", 3.0f);
                     if (displayProps != null)
                     {
                         string val = displayProps.GetString("seatSmoothing");
-                        if (!string.IsNullOrEmpty(val)) float.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out gSeatSmoothing);
+                        if (!string.IsNullOrEmpty(val)) float.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out seatModeSmoothing);
                     }
                 }
                 if (displayProps != null)
@@ -2875,7 +2869,7 @@ namespace WelbeNix
                     modeType = VehicleCameraModeType.Seat,
                     localPosition = finalPos,
                     localRotation = Quaternion.Euler(localRot),
-                    seatSmoothing = gSeatSmoothing
+                    seatSmoothing = seatModeSmoothing
                 });
             }
             if (modelEnabled)
@@ -2929,15 +2923,14 @@ namespace WelbeNix
             }
             if (entVeh != null)
             {
-                EntityVehicle ev = entVeh;
-                Transform[] allTransforms = ev.GetComponentsInChildren<Transform>(true);
+                Transform[] allTransforms = entVeh.GetComponentsInChildren<Transform>(true);
                 bool hasWeaponScope = vehConfig.HasVehicleCameraScopeEnabled();
                 float defaultSeatSmoothing = seatIndex == 0 ? 3.0f : 0f;
                 for (int i = 0; i < allTransforms.Length; i++)
                 {
                     Transform tr = allTransforms[i];
                     if (tr == null) continue;
-                    if (!IsChildOfVehicleModel(tr, ev)) continue;
+                    if (!IsChildOfVehicleModel(tr, entVeh)) continue;
                     string nameLower = tr.name.ToLowerInvariant();
                     int instanceId = tr.GetInstanceID();
                     if (!unityZoomByTransformId.TryGetValue(instanceId, out float storedZoomDist))
@@ -2988,7 +2981,7 @@ namespace WelbeNix
                     }
                 }
             }
-            string vehType = (entVeh as Entity)?.EntityClass?.entityClassName ?? "unknown";
+            string vehType = entVeh?.EntityClass?.entityClassName ?? "unknown";
             for (int mi = 0; mi < cameraModes.Count; mi++)
             {
                 var t = cameraModes[mi].modeType;
@@ -3383,8 +3376,8 @@ namespace WelbeNix
                     Vector3 bonePos = mode.sourceTransform.position;
                     // Pushes forward along the camera's own view direction, not the bone's, so
                     // zoom moves the camera straight ahead.
-                    Vector3 boneForward = camT.rotation * Vector3.forward;
-                    Vector3 camPos = bonePos + boneForward * mode.zoomDistance;
+                    Vector3 viewForward = camT.rotation * Vector3.forward;
+                    Vector3 camPos = bonePos + viewForward * mode.zoomDistance;
                     camT.position = camPos; // Player sees through the weapon
                 }
                 else
@@ -3524,7 +3517,7 @@ namespace WelbeNix
         {
             if (player == null) return;
             string[] headExcludeNames = { "head", "eyes", "hair", "lashes", "mustache", "beard", "headsack" };
-            string[] headyContainers = { "head", "helmet", "goggles", "glasses", "visor", "mask", "eyewear", "face", "hair" };
+            string[] headContainerNames = { "head", "helmet", "goggles", "glasses", "visor", "mask", "eyewear", "face", "hair" };
 
             var skinnedRenderers = player.GetComponentsInChildren<SkinnedMeshRenderer>(true);
             for (int i = 0; i < skinnedRenderers.Length; i++)
@@ -3577,9 +3570,9 @@ namespace WelbeNix
                 var tr = allTransforms[i];
                 string nameLower = tr.name.ToLowerInvariant();
                 bool isHeadContainer = false;
-                for (int c = 0; c < headyContainers.Length; c++)
+                for (int c = 0; c < headContainerNames.Length; c++)
                 {
-                    if (nameLower.Contains(headyContainers[c]))
+                    if (nameLower.Contains(headContainerNames[c]))
                     {
                         isHeadContainer = true;
                         break;
