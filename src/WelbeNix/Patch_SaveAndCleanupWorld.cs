@@ -1,11 +1,8 @@
 using HarmonyLib;
 using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.Reflection;
-using System.Linq;
 using UnityEngine;
-using System.Xml.XPath;
 
 
 namespace WelbeNix

@@ -1,8 +1,3 @@
-using UnityEngine;
-using HarmonyLib;
-using System.Xml.Serialization;
-using System.Security;
-
 namespace WelbeNix
 {
     /// <summary>
